@@ -184,7 +184,7 @@ namespace FaceLoginFunc
     }
     public class FilesOperation
     {
-        private object lockHelper = new object();
+        private static object lockHelper = new object();
 
         #region 文件创建公用方法
 
@@ -211,6 +211,7 @@ namespace FaceLoginFunc
                                 writer.Write(content);
                             }
                         }
+                        saveSign = true;
                     }
                     catch
                     {
