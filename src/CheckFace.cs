@@ -62,7 +62,7 @@ namespace FaceLoginFunc
                 }
                 catch (Exception ex)
                 {
-                    throw ex;
+                    Log.GetIns().WriteErrorLog(ex, Log.LogType.Error);
                 }
             }
         }
@@ -84,6 +84,7 @@ namespace FaceLoginFunc
                     int len = 0;
                     int total = 0;
                     int total2 = 0;
+                    int head = -1;
                     aa.Add("准备开始收数据:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                     do
                     {
@@ -94,7 +95,7 @@ namespace FaceLoginFunc
                         int ps = str.IndexOf("Content-Length:");
                         if (ps > 0)
                         {
-                            str = str.Substring(ps + 15, 7);
+                            str = str.Substring(ps + 15).Split('\r')[0];
                             aa.Add("s:"+str+", "+ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                             int s = 0;
                             if (int.TryParse(str, out s))
@@ -106,7 +107,8 @@ namespace FaceLoginFunc
                         
                         ms.Write(result, 0, len);
                         total = total + len;
-                    } while (len > 0 && total - 109 < total2);
+                        if (head < 0) { head = Encoding.ASCII.GetString(ms.GetBuffer(), 0, total).IndexOf("\r\n\r\n"); }
+                    } while (len > 0 && (head < 0 || total - head - 4 < total2));
                     result = ms.GetBuffer();
                     aa.Add(string.Format("读取结束,总长:{0}, ", total) + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                     var ipAddr = myClientSocket.RemoteEndPoint.ToString();

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using FaceLoginFunc;
 
 public class CheckFaceFixture
@@ -28,16 +29,19 @@ public class CheckFaceTests : IClassFixture<CheckFaceFixture>
 
     public CheckFaceTests(CheckFaceFixture server) { this.server = server; }
 
-    // Posts as the terminal does, half-closes, and reads the reply until the server closes.
-    string Post(string body)
+    // Posts as the terminal does, keeping its side open, and reads the reply until the server closes.
+    // split sends the body a moment after headers that write Content-Length with no space.
+    string Post(string body, bool split = false)
     {
         var bytes = Encoding.UTF8.GetBytes(body);
-        var request = "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/json\r\nContent-Length: "
-            + bytes.Length + "\r\n\r\n" + body;
+        var headers = "POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: application/json\r\nContent-Length:"
+            + (split ? "" : " ") + bytes.Length + "\r\n\r\n";
         using var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        client.ReceiveTimeout = 5000;
         client.Connect(IPAddress.Loopback, server.Port);
-        client.Send(Encoding.UTF8.GetBytes(request));
-        client.Shutdown(SocketShutdown.Send);
+        client.Send(Encoding.UTF8.GetBytes(headers));
+        if (split) Thread.Sleep(200);
+        client.Send(bytes);
         var reply = new MemoryStream();
         var buffer = new byte[4096];
         int len;
@@ -60,6 +64,10 @@ public class CheckFaceTests : IClassFixture<CheckFaceFixture>
         reply = Post("{\"idNum\":\"" + id + "\",\"name\":\"李四\",\"resultStatus\":0}");
         Assert.EndsWith(json, reply);
         Assert.DoesNotContain(id + "|李四", server.Received);
+
+        reply = Post("{\"idNum\":\"" + id + "\",\"name\":\"王五\",\"resultStatus\":1}", split: true);
+        Assert.EndsWith(json, reply);
+        Assert.Contains(id + "|王五", server.Received);
 
         reply = Post("not json " + id);
         Assert.EndsWith(json, reply);
