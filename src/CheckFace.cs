@@ -74,7 +74,7 @@ namespace FaceLoginFunc
         private void ReceiveMessage(object clientSocket)
         {
             Socket myClientSocket = (Socket)clientSocket;
-            var aa = new List<string>();
+            var ltMsg = new List<string>();
             try
             {
                 try
@@ -83,34 +83,34 @@ namespace FaceLoginFunc
                     System.IO.MemoryStream ms = new System.IO.MemoryStream();
                     int len = 0;
                     int total = 0;
-                    int total2 = 0;
+                    int contentLength = 0;
                     int head = -1;
-                    aa.Add("准备开始收数据:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                    ltMsg.Add("准备开始收数据:" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                     do
                     {
                         //接收数据并判断是否接收完了
                         len = myClientSocket.Receive(result);
-                        aa.Add(string.Format("bytesRead:{0}, ", len)+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                        ltMsg.Add(string.Format("bytesRead:{0}, ", len)+DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                         string str = Encoding.UTF8.GetString(result, 0, len); //接收的数据转字符串
                         int ps = str.IndexOf("Content-Length:");
                         if (ps > 0)
                         {
                             str = str.Substring(ps + 15).Split('\r')[0];
-                            aa.Add("s:"+str+", "+ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                            ltMsg.Add("s:"+str+", "+ DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                             int s = 0;
                             if (int.TryParse(str, out s))
                             {
-                                total2 = s;
+                                contentLength = s;
                             }
-                            aa.Add(string.Format("len:{0}, ", total2) + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                            ltMsg.Add(string.Format("len:{0}, ", contentLength) + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                         }
                         
                         ms.Write(result, 0, len);
                         total = total + len;
                         if (head < 0) { head = Encoding.ASCII.GetString(ms.GetBuffer(), 0, total).IndexOf("\r\n\r\n"); }
-                    } while (len > 0 && (head < 0 || total - head - 4 < total2));
+                    } while (len > 0 && (head < 0 || total - head - 4 < contentLength));
                     result = ms.GetBuffer();
-                    aa.Add(string.Format("读取结束,总长:{0}, ", total) + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                    ltMsg.Add(string.Format("读取结束,总长:{0}, ", total) + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                     var ipAddr = myClientSocket.RemoteEndPoint.ToString();
                     if (total > 0)
                     {
@@ -119,35 +119,35 @@ namespace FaceLoginFunc
                         //返回响应
                         var ret = "HTTP/1.1 200 OK\r\nContent-Type: text/json\r\nContent-Length: 27\r\n\r\n{\"message\":\"OK\",\"result\":0}";
                         myClientSocket.Send(Encoding.UTF8.GetBytes(ret)); //发信息给客户端
-                        aa.Add("发送响应报文," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                        ltMsg.Add("发送响应报文," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                         //获取验证结果
                         int start = str.IndexOf('{');
                         int length = str.LastIndexOf('}') + 1 - start;
                         if (start < 0 || length < 0)
                         {
-                            aa.Add("接收报文格式错误:" + str);
+                            ltMsg.Add("接收报文格式错误:" + str);
                         }
                         str = str.Substring(start, length);
                         JsonData obj = JsonMapper.ToObject(str);
                         String data = obj["idNum"] + "|" + obj["name"];
                         if (obj["resultStatus"].ToString().Trim() == "1")
                         {
-                            aa.Add("验证成功:" + data);
+                            ltMsg.Add("验证成功:" + data);
                             if (ReceiveMsg != null) { ReceiveMsg(data); }
                         }
                         else
                         {
-                            aa.Add("验证失败:" + data);
+                            ltMsg.Add("验证失败:" + data);
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    aa.Add("报错:" + ex.Message+"," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
+                    ltMsg.Add("报错:" + ex.Message+"," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff"));
                 }
             }
             finally {
-                if (aa.Count > 0) Log.GetIns().WriteReadmeLog(aa, Log.LogType.OpLog, "FaceCheck");
+                if (ltMsg.Count > 0) Log.GetIns().WriteReadmeLog(ltMsg, Log.LogType.OpLog, "FaceCheck");
                 try {
                     myClientSocket.Shutdown(SocketShutdown.Both); myClientSocket.Close(); myClientSocket.Dispose();
                 }
