@@ -125,7 +125,7 @@ namespace FaceLoginFunc
 
                 //导出Message，Source，Stack等信息。由于读取较慢，暂只记录三个
                 sbMessage.AppendLine();
-                sbMessage.AppendFormat("{0} {1}", str, ex.Message.ToString());
+                sbMessage.AppendFormat("{0} {1}", str, ex.Message);
                 sbMessage.AppendLine();
                 sbMessage.AppendFormat("{0} {1}", str, ex.Source);
                 sbMessage.AppendLine();
